@@ -38,5 +38,32 @@ namespace caltevia.empower.Installer.Bundle.Tests
             Assert.Equal(ZipLibraryReference.FullName, LoadZipLibrary(ZipLibraryReference).GetName().FullName);
             Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(ExePath)!, "DotNetZip.dll")));
         }
+
+        [Fact]
+        public void BundleExtractsWithTheEmbeddedLibraryToATreeHoldingAnMsi()
+        {
+            // IBM437, the library's default entry name encoding, is built into .NET Framework but
+            // must be registered on this test host.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            Assembly zipLibrary = LoadZipLibrary(ZipLibraryReference);
+            Type zipFile = zipLibrary.GetType("Ionic.Zip.ZipFile", true)!;
+            Type actionType = zipLibrary.GetType("Ionic.Zip.ExtractExistingFileAction", true)!;
+            string target = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            try
+            {
+                // As ExtractBundle does: ZipFile.Read(stream), then ExtractAll(target, OverwriteSilently).
+                using var bundle = new MemoryStream(ReadResource("caltevia.empower.Installer.Bundle.Bundle.Bundle.zip"));
+                using var zip = (IDisposable)zipFile.GetMethod("Read", new[] { typeof(Stream) })!.Invoke(null, new object[] { bundle })!;
+                zipFile.GetMethod("ExtractAll", new[] { typeof(string), actionType })!
+                    .Invoke(zip, new[] { target, Enum.Parse(actionType, "OverwriteSilently") });
+
+                Assert.NotEmpty(Directory.GetFiles(target, "*.msi", SearchOption.AllDirectories));
+            }
+            finally
+            {
+                if (Directory.Exists(target))
+                    Directory.Delete(target, true);
+            }
+        }
     }
 }
