@@ -25,17 +25,17 @@ namespace caltevia.empower.Installer.Bundle.Tests
             return copy.ToArray();
         }
 
-        // The name that OnAssemblyResolve computes for the library, loaded as it loads it.
-        private static Assembly LoadZipLibrary(AssemblyName reference) =>
-            Assembly.Load(ReadResource("caltevia.empower.Installer.Bundle.Assemblies." + reference.Name + ".dll"));
-
-        private static AssemblyName ZipLibraryReference =>
+        private static readonly AssemblyName ZipLibraryReference =
             Exe.GetReferencedAssemblies().Single(r => r.Name == "DotNetZip");
+
+        // The name that OnAssemblyResolve computes for the library, loaded as it loads it.
+        private static Assembly LoadZipLibrary() =>
+            Assembly.Load(ReadResource("caltevia.empower.Installer.Bundle.Assemblies." + ZipLibraryReference.Name + ".dll"));
 
         [Fact]
         public void ZipLibraryIsEmbeddedUnderItsResolvedNameAndNotBesideTheExe()
         {
-            Assert.Equal(ZipLibraryReference.FullName, LoadZipLibrary(ZipLibraryReference).GetName().FullName);
+            Assert.Equal(ZipLibraryReference.FullName, LoadZipLibrary().GetName().FullName);
             Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(ExePath)!, "DotNetZip.dll")));
         }
 
@@ -45,7 +45,7 @@ namespace caltevia.empower.Installer.Bundle.Tests
             // IBM437, the library's default entry name encoding, is built into .NET Framework but
             // must be registered on this test host.
             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-            Assembly zipLibrary = LoadZipLibrary(ZipLibraryReference);
+            Assembly zipLibrary = LoadZipLibrary();
             Type zipFile = zipLibrary.GetType("Ionic.Zip.ZipFile", true)!;
             Type actionType = zipLibrary.GetType("Ionic.Zip.ExtractExistingFileAction", true)!;
             string target = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
