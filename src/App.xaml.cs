@@ -126,6 +126,22 @@ namespace caltevia.empower.Installer.Bundle
             }
         }
 
+        /// <summary>
+        /// Quotes an argument that holds white space as msiexec reads it: for PROPERTY=value only
+        /// the value, as in INSTALLDIR="C:\Program Files\App", else the whole argument, with
+        /// quotes inside doubled.
+        /// </summary>
+        private static string QuoteArgument(string argument)
+        {
+            if (!argument.Any(char.IsWhiteSpace))
+            {
+                return argument;
+            }
+
+            int valueStart = argument.IndexOf('=') + 1;
+            return argument.Substring(0, valueStart) + "\"" + argument.Substring(valueStart).Replace("\"", "\"\"") + "\"";
+        }
+
         [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
         static extern bool MoveFileEx(string lpExistingFileName, string lpNewFileName, MoveFileFlags dwFlags);
 
@@ -213,15 +229,16 @@ namespace caltevia.empower.Installer.Bundle
                 // Step 2 Start MsiExec
                 string systemFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
 
-                // Caller arguments follow the package name unchanged, for example "/i Setup.msi
-                // /qn".
-                string joinedArguments = string.Join(" ", commandLineArguments);
+                // Caller arguments follow the quoted package name, for example /i "Setup.msi" /qn.
+                // Windows has taken the quotes off a value such as INSTALLDIR="C:\Program Files\App",
+                // so QuoteArgument puts them back.
+                string joinedArguments = string.Join(" ", commandLineArguments.Select(QuoteArgument));
 
                 Process process = Process.Start(new ProcessStartInfo
                 {
                     FileName = Path.Combine(systemFolder, "msiexec.exe"),
                     WorkingDirectory = Path.GetDirectoryName(executablePath),
-                    Arguments = "/i " + Path.GetFileName(executablePath)
+                    Arguments = "/i \"" + Path.GetFileName(executablePath) + "\""
                     + " " + joinedArguments
                 });
 
