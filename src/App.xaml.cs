@@ -85,8 +85,7 @@ namespace caltevia.empower.Installer.Bundle
                 {
                     stream.CopyTo(outputStream);
 
-                    Assembly loadedAssembly = Assembly.Load(outputStream.ToArray());
-                    return loadedAssembly;
+                    return Assembly.Load(outputStream.ToArray());
                 }
             }
         }
